@@ -1,0 +1,10 @@
+#region Using directives
+
+using System.Windows.Forms;
+
+#endregion
+
+namespace MeltaVio
+{
+	public enum LoadBarType { Items, Percentage, Bytes };
+}
