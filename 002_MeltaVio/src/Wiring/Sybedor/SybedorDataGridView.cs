@@ -6,5 +6,5 @@ using System.Windows.Forms;
 
 namespace MeltaVio
 {
-	public enum LoadBarType { Items, Percentage, Bytes };
+	public enum LoadBarType { Items, Percentage, Bytes, Offline, TRead, Journal };
 }
