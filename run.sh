@@ -20,10 +20,13 @@ build() {
   for project in 002_MeltaVio/MeltaVio 001_SybedorBatch/Datecsb 003_DATECSSERVER/SybedorServer; do
     output=$(dirname "$project")/bin/Release/net48
     program=$(basename "$project")
-    mkbundle --simple -o "$dist/$program.exe" "$output/$program.exe" -L "$output" -L "$references" -L /usr/lib/mono/4.5 --deps \
+    # the libraries of the output go in by name: the resources name System.Resources.Extensions, no reference does
+    rm -f "$dist/$program.exe"
+    mkbundle --simple -o "$dist/$program.exe" "$output/$program.exe" "$output"/*.dll -L "$output" -L "$references" -L /usr/lib/mono/4.5 --deps \
       --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config > /dev/null
   done
   rm -r "$references"
+  cp 002_MeltaVio/bin/Release/net48/MeltaVio.exe.config "$dist/"
   output=002_MeltaVio/bin/Release/net48
   cp -r "$output/CmdMap.xml" "$output/Localization.en.xml" "$output/default_data" "$dist/"
   [ -f "$dist/Communic.cfg" ] || cp "$output/Communic.cfg" "$dist/"

@@ -98,7 +98,9 @@ namespace MeltaVio
             toolStripButtonUpdate,
             toolStripSeparator2,
             toolStripButtonConvertPrice,
-            toolStripButtonColumnChange
+            toolStripButtonColumnChange,
+            toolStripSeparator4,
+            toolStripButtonLoadDefaultData
             });
             toolStrip.AutoSize = true;
             toolStrip.TabIndex = 5;

@@ -76,7 +76,9 @@ namespace MeltaVio
             toolStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             toolStripButtonLoad,
             toolStripSeparator1,
-            toolStripButtonUpdate
+            toolStripButtonUpdate,
+            toolStripSeparator4,
+            toolStripButtonLoadDefaultData
             });
             toolStrip.AutoSize = true;
             toolStrip.TabIndex = 5;

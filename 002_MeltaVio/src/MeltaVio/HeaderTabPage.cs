@@ -58,7 +58,7 @@ namespace MeltaVio
 
             // toolStrip
             toolStrip.AutoSize = true;
-            toolStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { toolStripButtonLoadSybedor, toolStripSeparatorLoad, toolStripButtonUpdateSybedor });
+            toolStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { toolStripButtonLoadSybedor, toolStripSeparatorLoad, toolStripButtonUpdateSybedor, toolStripSeparatorUpdate, toolStripButtonLoadDefault });
             toolStrip.TabIndex = 5;
             // toolStripButtonLoadSybedor
             toolStripButtonLoadSybedor.Image = ((System.Drawing.Image)(resources.GetObject("toolStripButtonLoadSybedor.Image")));

@@ -341,7 +341,6 @@ namespace MeltaVio
             Controls.Add(tabControlMain);
             Controls.Add(statusStripMain);
             Controls.Add(menuStripMain);
-            IsMdiContainer = true;
             MainMenuStrip = menuStripMain;
             Name = "MainForm";
             RightToLeft = RightToLeft.No;

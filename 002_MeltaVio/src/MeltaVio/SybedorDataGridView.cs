@@ -192,7 +192,7 @@ namespace MeltaVio
 
                         row.Cells[0].Value = i + lowerIndex;
 
-                        for (int j = 0; j < this.Columns.Count; j++)
+                        for (int j = 1; j < this.Columns.Count; j++)
                         {
                             if (this.Columns[j].Tag != null)
                             {

@@ -107,7 +107,7 @@ namespace MeltaVio
             //
             // toolStrip
             //
-            toolStrip.Items.AddRange(new ToolStripItem[] { toolStripButtonLoadSybedor, toolStripSeparator1, toolStripButtonUpdateSybedor });
+            toolStrip.Items.AddRange(new ToolStripItem[] { toolStripButtonLoadSybedor, toolStripSeparator1, toolStripButtonUpdateSybedor, toolStripSeparator2, toolStripButtonLoadDefaultData });
             toolStrip.AutoSize = true;
             toolStrip.TabIndex = 5;
             //
