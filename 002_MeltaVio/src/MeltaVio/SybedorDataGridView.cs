@@ -697,6 +697,10 @@ namespace MeltaVio
 
             CancelCommunicationThread = false;
 
+            // the thread invokes this grid, which needs its handle also when it is hidden
+            if (!this.IsHandleCreated)
+                this.CreateHandle();
+
             ThreadStart threadStart = new ThreadStart(method);
             CommunicationThread = new Thread(threadStart);
             CommunicationThread.IsBackground = false;
