@@ -38,6 +38,8 @@ display() {
   if [ -z "$DISPLAY" ]; then
     export DISPLAY=:99
     pgrep -f "Xvfb :99" > /dev/null || { Xvfb :99 -screen 0 1280x1024x24 > /dev/null 2>&1 & sleep 1; }
+    # a window manager activates the windows, as a desktop does
+    pgrep -x openbox > /dev/null || { openbox > /dev/null 2>&1 & sleep 1; }
   fi
 }
 

@@ -6,7 +6,8 @@ top of SybedorProvider.cs), and only those for its own ECR number. The ECR keeps
 seeded from a plain data file (ecr_data.txt): it serves what is stored or was written, answers E (end)
 past the capacity of a table, clears a table on delete, gives its serial number to Test, serves the
 electronic journal, the CZ records, the fiscal memory and the journal 2010 in parts and deletes them,
-and takes logos (BMP pictures). The D-Reader serves the statements of the same file and its card info.
+and takes logos (BMP pictures). The D-Reader serves the statements of the same file and its card info,
+which the ECR gives too.
 
 Usage: ecr.py DATA_FILE SERIAL_PORT [--reader]
 """
@@ -92,6 +93,9 @@ class Device:
         """The answer (status, index, data) to a frame, None for no answer."""
         if self.reader:
             return self.reader_command(code, index) if code in ('RDI', 'RDS', 'RDT') else None
+        if code == 'RDI':
+            # the ECR tells the info of the D-Reader's card too (MeltaVio asks it on the ECR's line)
+            return self.reader_command(code, index)
         if code == 'TST':
             return 'A', 0, self.settings['serial']
         if code == 'DSP':

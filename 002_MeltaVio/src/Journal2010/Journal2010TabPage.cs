@@ -213,7 +213,7 @@ namespace MeltaVio
         {
             ClearLoadedJournal();
 
-            Form.ActiveForm.FormClosing += new FormClosingEventHandler(ActiveForm_FormClosing);
+            FindForm().FormClosing += new FormClosingEventHandler(ActiveForm_FormClosing);
 
             StartBackgroundWorker(new DoWorkEventHandler(JournalLoad), null, Localization.Instance.Localize("Loading"), new RunWorkerCompletedEventHandler(JournalLoadCompleted));
         }
@@ -363,7 +363,7 @@ namespace MeltaVio
             {
                 if (!Directory.Exists("journal")) { Directory.CreateDirectory("journal"); }
                 ClearLoadedJournal();
-                Form.ActiveForm.FormClosing += new FormClosingEventHandler(ActiveForm_FormClosing);
+                FindForm().FormClosing += new FormClosingEventHandler(ActiveForm_FormClosing);
                 StartBackgroundWorker(new DoWorkEventHandler(SybedorReaderLoad),
                     inputDialog.Dir + ";" + inputDialog.SerialPort + ";" +
                     inputDialog.StatementNumber + ";" + inputDialog.StatementDate,
@@ -428,7 +428,7 @@ namespace MeltaVio
             {
                 if (!Directory.Exists("journal")) { Directory.CreateDirectory("journal"); }
                 ClearLoadedJournal();
-                Form.ActiveForm.FormClosing += new FormClosingEventHandler(ActiveForm_FormClosing);
+                FindForm().FormClosing += new FormClosingEventHandler(ActiveForm_FormClosing);
                 StartBackgroundWorker(new DoWorkEventHandler(SybedorReaderParseData), openDialog.FileName,
                     Localization.Instance.Localize("Processing"));
             }

@@ -105,7 +105,7 @@ namespace MeltaVio
 
         private void toolStripButtonLoadItems_Click(object sender, EventArgs e)
         {
-            Form.ActiveForm.FormClosing += ActiveForm_FormClosing;
+            FindForm().FormClosing += ActiveForm_FormClosing;
             this.Cursor = Cursors.WaitCursor;
             SybedorProvider dp = new SybedorProvider(deviceID);
             dp.Mode = CommunicationMode.Text;
