@@ -46,6 +46,7 @@ namespace MeltaVio
             ecrTypeComboBox.DataSource = deviceTypes;            
             ecrTypeComboBox.DataBindings.Add("SelectedItem", deviceSource, "EcrType");
             ecrTypeComboBox.DataBindings[0].DataSourceUpdateMode = DataSourceUpdateMode.OnPropertyChanged;
+            ecrTypeComboBox.SelectionChangeCommitted += new EventHandler(ComboBox_SelectionChangeCommitted);
 
             Label serialPortTitle = new Label();
             serialPortTitle.Text = Localization.Instance.Localize("Settings.Devices.SerialPort");
@@ -69,6 +70,7 @@ namespace MeltaVio
             portParityComboBox.DataSource = Enum.GetValues(typeof(Parity));
             portParityComboBox.DataBindings.Add("SelectedItem", deviceSource, "PortParity");
             portParityComboBox.DataBindings[0].DataSourceUpdateMode = DataSourceUpdateMode.OnPropertyChanged;
+            portParityComboBox.SelectionChangeCommitted += new EventHandler(ComboBox_SelectionChangeCommitted);
 
             Label dataBitsTitle = new Label();
             dataBitsTitle.Text = Localization.Instance.Localize("Settings.Devices.DataBits");
@@ -84,6 +86,7 @@ namespace MeltaVio
             stopBitsComboBox.DataSource = Enum.GetValues(typeof(StopBits));
             stopBitsComboBox.DataBindings.Add("SelectedItem", deviceSource, "PortStopBits");
             stopBitsComboBox.DataBindings[0].DataSourceUpdateMode = DataSourceUpdateMode.OnPropertyChanged;
+            stopBitsComboBox.SelectionChangeCommitted += new EventHandler(ComboBox_SelectionChangeCommitted);
 
             CheckBox isActiveCheckBox = new CheckBox();
             isActiveCheckBox.Text = Localization.Instance.Localize("Settings.Devices.IsActive");
@@ -116,6 +119,14 @@ namespace MeltaVio
                 control.Anchor = AnchorStyles.Left;
                 this.Controls.Add(control);
             }
+            // Mono binds controls added to a panel that has its handle already only when the binding context changes
+            this.OnBindingContextChanged(EventArgs.Empty);
+        }
+
+        // Mono passes a selected item to the data source only when asked to
+        void ComboBox_SelectionChangeCommitted(object sender, EventArgs e)
+        {
+            ((ComboBox)sender).DataBindings[0].WriteValue();
         }
 
         public delegate void ActiveDeviceEventHandler(object sender, string deviceID); 

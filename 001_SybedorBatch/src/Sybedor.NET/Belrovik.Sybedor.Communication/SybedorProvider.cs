@@ -12,7 +12,7 @@ namespace Belrovik.Sybedor.Communication
     /// <summary>
     /// Talks to a Sybedor ECR, or to its D-Reader, over a serial port.
     /// A frame is STX, the ECR number (2 digits), the code of the command (3 characters, CmdMap.xml),
-    /// the mode (1 character), the item index (6 characters, signed), the length of the data (4 hex digits),
+    /// the mode (1 character; O marks an online command, L the last one), the item index (6 characters, signed), the length of the data (4 hex digits),
     /// the data, the checksum (2 hex digits: the sum of the bytes from the ECR number to the end of the data)
     /// and ETX. The ECR answers with the same frame, the mode replaced by its status: A accepted,
     /// E end (there is no such item, or the ECR did not take the data), N refused (the data tell why).
@@ -25,7 +25,7 @@ namespace Belrovik.Sybedor.Communication
         private const byte ETX = 0x03;
         private const int HeaderLength = 16;
         private const int LogoChunkLength = 256;
-        private const string ModeCodes = "FODTXJRM";
+        private const string ModeCodes = "FIDTXJRM";
         private const char Accepted = 'A';
         private const char End = 'E';
         private const char Refused = 'N';

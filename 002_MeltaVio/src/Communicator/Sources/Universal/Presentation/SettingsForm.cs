@@ -985,7 +985,8 @@ namespace MeltaVio
             }
             else
             {
-                CommunicationBar.Close();
+                // Mono does not close a form while the modal dialog that owns it runs
+                CommunicationBar.Dispose();
             }
         }
         #endregion
