@@ -260,7 +260,7 @@ namespace SybedorServer
 		private void BreakCurrentBatch( object sender, EventArgs e )
 		{
 			this.SybedorProcess.Kill();
-			this.SybedorProcess.Close();
+			this.SybedorProcess.WaitForExit();
 			this.SybedorProcess = null;
 			BreakCurrentBatchMenuItem.Enabled = false;
 		}
