@@ -1,0 +1,64 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace Sybedor.Tests
+{
+    /// <summary>
+    /// The bundled SybedorServer, run as a process in a folder of its own with Datecsb beside it.
+    /// </summary>
+    public class ServerTests : IClassFixture<StandIns>
+    {
+        private readonly string Folder;
+
+        public ServerTests(StandIns standIns)
+        {
+            Folder = standIns.Folder;
+            foreach (string file in new string[] { "SybedorServer.exe", "Datecsb.exe", "Localization.en.xml" })
+            {
+                File.Copy(Path.Combine(StandIns.Dist, file), Path.Combine(Folder, file), true);
+            }
+            Directory.CreateDirectory(Path.Combine(Folder, "logs"));
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 300 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        [Fact]
+        public void TriggerFileRunsDatecsbAndIsRemoved()
+        {
+            ProcessStartInfo start = new ProcessStartInfo(Path.Combine(Folder, "SybedorServer.exe"));
+            start.UseShellExecute = false;
+            start.WorkingDirectory = Folder;
+            using (Process server = Process.Start(start))
+            {
+                try
+                {
+                    Thread.Sleep(8000);
+                    File.WriteAllText(Path.Combine(Folder, "read.tmp"), "-d1 -e -cRead0,1-2,server.csv");
+                    File.Move(Path.Combine(Folder, "read.tmp"), Path.Combine(Folder, "read.trg"));
+                    File.WriteAllText(Path.Combine(Folder, "ignored.txt"), "-d1 -e -cTest");
+
+                    string log = Path.Combine(Folder, "logs", "1" + DateTime.Now.ToString("yyMMdd") + ".err");
+                    Assert.True(WaitFor(() => File.Exists(log)), "Datecsb wrote no result");
+                    Assert.True(WaitFor(() => Directory.GetFiles(Folder, "read.tr*").Length == 0), "the trigger stays");
+                    Assert.Equal(@"00\Read0,1-2,server.csv", File.ReadAllText(log).Trim());
+                    Assert.Equal(2, File.ReadAllLines(Path.Combine(Folder, "server.csv")).Length);
+                    Assert.True(File.Exists(Path.Combine(Folder, "ignored.txt")));
+                }
+                finally
+                {
+                    server.Kill();
+                }
+            }
+        }
+    }
+}
