@@ -15,11 +15,7 @@ namespace Sybedor.Tests
         public DatecsbTests(StandIns standIns)
         {
             Folder = standIns.Folder;
-            foreach (string file in new string[] { "Datecsb.exe", "Localization.en.xml" })
-            {
-                File.Copy(Path.Combine(StandIns.Dist, file), Path.Combine(Folder, file), true);
-            }
-            Directory.CreateDirectory(Path.Combine(Folder, "logs"));
+            standIns.Install("Datecsb.exe", "Localization.en.xml");
         }
 
         /// <summary>

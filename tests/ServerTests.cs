@@ -16,11 +16,7 @@ namespace Sybedor.Tests
         public ServerTests(StandIns standIns)
         {
             Folder = standIns.Folder;
-            foreach (string file in new string[] { "SybedorServer.exe", "Datecsb.exe", "Localization.en.xml" })
-            {
-                File.Copy(Path.Combine(StandIns.Dist, file), Path.Combine(Folder, file), true);
-            }
-            Directory.CreateDirectory(Path.Combine(Folder, "logs"));
+            standIns.Install("SybedorServer.exe", "Datecsb.exe", "Localization.en.xml");
         }
 
         private static bool WaitFor(Func<bool> condition)

@@ -24,6 +24,18 @@ namespace Sybedor.Tests
         }
 
         /// <summary>
+        /// Puts these files of dist/ into the folder, with the logs/ folder that dist/ holds.
+        /// </summary>
+        public void Install(params string[] files)
+        {
+            foreach (string file in files)
+            {
+                File.Copy(Path.Combine(Dist, file), Path.Combine(Folder, file), true);
+            }
+            Directory.CreateDirectory(Path.Combine(Folder, "logs"));
+        }
+
+        /// <summary>
         /// A new current folder with the Communic.cfg and CmdMap.xml of the library.
         /// </summary>
         public static string NewFolder()
