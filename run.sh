@@ -8,8 +8,7 @@
 #   ./run.sh server             SybedorServer in the tray (trayer; Xvfb without a display)
 set -e
 cd "$(dirname "$0")"
-root=$PWD
-dist=$root/dist
+dist=$PWD/dist
 
 build() {
   dotnet build Sybedor.sln -c Release -nologo -v q
@@ -20,15 +19,14 @@ build() {
   for project in 002_MeltaVio/MeltaVio 001_SybedorBatch/Datecsb 003_DATECSSERVER/SybedorServer; do
     output=$(dirname "$project")/bin/Release/net48
     program=$(basename "$project")
-    # the libraries of the output go in by name: the resources name System.Resources.Extensions, no reference does
     rm -f "$dist/$program.exe"
+    # the libraries of the output go in by name: the resources name System.Resources.Extensions, no reference does
     mkbundle --simple -o "$dist/$program.exe" "$output/$program.exe" "$output"/*.dll -L "$output" -L "$references" -L /usr/lib/mono/4.5 --deps \
       --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config > /dev/null
   done
   rm -r "$references"
-  cp 002_MeltaVio/bin/Release/net48/MeltaVio.exe.config "$dist/"
   output=002_MeltaVio/bin/Release/net48
-  cp -r "$output/CmdMap.xml" "$output/Localization.en.xml" "$output/default_data" "$dist/"
+  cp -r "$output/MeltaVio.exe.config" "$output/CmdMap.xml" "$output/Localization.en.xml" "$output/default_data" "$dist/"
   [ -f "$dist/Communic.cfg" ] || cp "$output/Communic.cfg" "$dist/"
   # the Run key that every Windows has and the settings dialog opens
   mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
