@@ -39,8 +39,7 @@ namespace Sybedor.Tests
                 try
                 {
                     Thread.Sleep(8000);
-                    File.WriteAllText(Path.Combine(Folder, "read.tmp"), "-d1 -e -cRead0,1-2,server.csv");
-                    File.Move(Path.Combine(Folder, "read.tmp"), Path.Combine(Folder, "read.trg"));
+                    File.WriteAllText(Path.Combine(Folder, "read.trg"), "-d1 -e -cRead0,1-2,server.csv");
                     File.WriteAllText(Path.Combine(Folder, "ignored.txt"), "-d1 -e -cTest");
 
                     string log = Path.Combine(Folder, "logs", "1" + DateTime.Now.ToString("yyMMdd") + ".err");
@@ -49,6 +48,11 @@ namespace Sybedor.Tests
                     Assert.Equal(@"00\Read0,1-2,server.csv", File.ReadAllText(log).Trim());
                     Assert.Equal(2, File.ReadAllLines(Path.Combine(Folder, "server.csv")).Length);
                     Assert.True(File.Exists(Path.Combine(Folder, "ignored.txt")));
+
+                    File.WriteAllText(Path.Combine(Folder, "second.trg"), "-d1 -e -cRead0,3,second.csv");
+                    Assert.True(WaitFor(() => Directory.GetFiles(Folder, "second.tr*").Length == 0), "the second trigger stays");
+                    Assert.Equal(new[] { @"00\Read0,1-2,server.csv", @"00\Read0,3,second.csv" }, Array.FindAll(File.ReadAllLines(log), line => line.Length > 0));
+                    Assert.False(server.HasExited, "the server ended");
                 }
                 finally
                 {

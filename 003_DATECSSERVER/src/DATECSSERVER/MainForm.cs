@@ -100,6 +100,7 @@ namespace SybedorServer
 			if( Directory.Exists( Config.GetSetting("Server/@TriggerDirectory") ) )
 			{
 				this.SybedorFileSystemWatcher = new FileSystemWatcher();
+				this.SybedorFileSystemWatcher.SynchronizingObject = this;
 				this.SybedorFileSystemWatcher.Path = Config.GetSetting("Server/@TriggerDirectory");
 				this.SybedorFileSystemWatcher.IncludeSubdirectories = false;
 				this.SybedorFileSystemWatcher.Filter = Config.GetSetting("Server/@TriggerFilter");
@@ -212,6 +213,7 @@ namespace SybedorServer
 			}
 
 			SybedorProcess = new Process();
+			this.SybedorProcess.SynchronizingObject = this;
 			this.SybedorProcess.StartInfo = pi;
 			this.SybedorProcess.EnableRaisingEvents = true;
 			this.SybedorProcess.Exited += new EventHandler( SybedorProcess_Exited );
