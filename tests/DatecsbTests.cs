@@ -118,8 +118,8 @@ namespace Sybedor.Tests
             Assert.Equal(40, File.ReadAllLines(Path.Combine(Folder, "progress.csv")).Length);
             Assert.Empty(Directory.GetFiles(Folder, "progress.*0"));
 
-            Datecsb("-d1 -e -p2 -cRead2,0,window.csv");
-            Assert.Equal(30, File.ReadAllLines(Path.Combine(Folder, "window.csv")).Length);
+            Datecsb("-d1 -e -p2 -cRead0,0,window.csv");
+            Assert.Equal(3000, File.ReadAllLines(Path.Combine(Folder, "window.csv")).Length);
         }
 
         [Fact]

@@ -115,6 +115,11 @@ namespace MeltaVio
         {
             set
             {
+                if (this.InvokeRequired)
+                {
+                    this.Invoke(new MethodInvoker(delegate { ItemIndex = value; }));
+                    return;
+                }
                 if (barType == LoadBarType.Bytes)
                 {
                     IndexLabel.Text = MeltaVio.Common.FormatBytesForProgressBar(value);
