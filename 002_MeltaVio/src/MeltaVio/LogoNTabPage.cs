@@ -118,7 +118,7 @@ namespace MeltaVio
                 {
                     LogoPictureBox.Load(openFileDialog.FileName);
                 }
-                catch (ArgumentException)
+                catch (Exception ex) when (ex is ArgumentException || ex is OutOfMemoryException)
                 {
                     ErrorMessage.Write("Picture is not valid.");
                     return;

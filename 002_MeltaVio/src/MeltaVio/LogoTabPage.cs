@@ -116,7 +116,7 @@ namespace MeltaVio
                 {
                     LogoPictureBox.Load(openFileDialog.FileName);
                 }
-                catch (ArgumentException)
+                catch (Exception ex) when (ex is ArgumentException || ex is OutOfMemoryException)
                 {
                     ErrorMessage.Write("Picture is not valid.");
                     return;

@@ -337,6 +337,7 @@ namespace MeltaVio
             ServerRunOnStartupCheckBox = new CheckBox();
             ServerRunOnStartupCheckBox.Text = Localization.Instance.Localize("Settings.Server.RunOnStartup");
             ServerRunOnStartupCheckBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom;
+            ServerRunOnStartupCheckBox.AutoSize = true;
             ServerFlowLayoutPanel.Controls.Add(ServerRunOnStartupCheckBox);
             ServerFlowLayoutPanel.SetFlowBreak(ServerRunOnStartupCheckBox, true);
 
