@@ -126,7 +126,7 @@ namespace MeltaVio
 
         public void ImportItemsAndConvertData(string fileName, bool isOldType)
         {
-            String[] lines = File.ReadAllLines(fileName);
+            String[] lines = File.ReadAllLines(fileName, dataGridViewSybedor.Command.SybedorEncoding);
 
             if (lines.Length > 0)
             {
@@ -141,9 +141,9 @@ namespace MeltaVio
                         new_lines.Add(lines[2]);
                         new_lines.Add(lines[3]);
                         new_lines.Add(lines[4]);
-                        new_lines.Add(lines[10].Replace("11", "6"));
+                        new_lines.Add("6" + lines[10].Substring(2));
 
-                        File.WriteAllLines(fileName, new_lines.ToArray());
+                        File.WriteAllLines(fileName, new_lines.ToArray(), dataGridViewSybedor.Command.SybedorEncoding);
                     }
                 }
                 else
@@ -163,9 +163,9 @@ namespace MeltaVio
                         new_lines.Add("8;");
                         new_lines.Add("9;");
                         new_lines.Add("10;");
-                        new_lines.Add(lines[5].Replace("6", "11"));
+                        new_lines.Add("11" + lines[5].Substring(1));
 
-                        File.WriteAllLines(fileName, new_lines.ToArray());
+                        File.WriteAllLines(fileName, new_lines.ToArray(), dataGridViewSybedor.Command.SybedorEncoding);
                     }
                 }
             }

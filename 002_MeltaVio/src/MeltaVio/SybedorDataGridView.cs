@@ -22,7 +22,7 @@ namespace MeltaVio
         private string deviceID = "1";
         private string ecrType = "0";
         private string fileName;
-        private SybedorCommand Command;
+        internal SybedorCommand Command;
 
         private Thread CommunicationThread;
         private bool CancelCommunicationThread;
