@@ -108,6 +108,8 @@ namespace Sybedor.Tests
 
             File.WriteAllText(Path.Combine(Folder, "online.txt"), "Read0,1\r\nRead0,2\r\n");
             Assert.Equal(new[] { @"00\Read0,1\Rohlík;1;2.50;1;8590000000011", @"00\Read0,2\Chléb;1;32.90;1;8590000000028" }, Datecsb("-d1 -e -m2 -bonline.txt"));
+            File.WriteAllText(Path.Combine(Folder, "online.txt"), "# online\r\nRead0,1\r\nRead0,2\r\n\r\n");
+            Assert.Equal(new[] { @"00\Read0,1\Rohlík;1;2.50;1;8590000000011", @"00\Read0,2\Chléb;1;32.90;1;8590000000028" }, Datecsb("-d1 -e -m2 -bonline.txt"));
             Assert.Empty(Datecsb("-d1 -e -cDispose"));
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using System.Xml.XPath;
 
@@ -195,7 +196,7 @@ namespace Belrovik.Sybedor.Communication
 
         public void RemoveConfigNode(string path)
         {
-            foreach (XmlNode node in ConfigurationXml.SelectNodes(FullPath(path)))
+            foreach (XmlNode node in ConfigurationXml.SelectNodes(FullPath(path)).Cast<XmlNode>().ToList())
             {
                 node.ParentNode.RemoveChild(node);
             }

@@ -202,12 +202,12 @@ namespace Belrovik.Sybedor.SybedorBatch
         }
         private void ExecuteBatchFile()
         {
-            string[] lines = File.ReadAllLines(BatchFile);
+            // the online mode starts with the first command and ends with the last one: blank and comment lines are left out
+            string[] lines = Array.FindAll(File.ReadAllLines(BatchFile), line => line.Trim().Length != 0 && !line.Trim().StartsWith("#"));
             for (int i = 0; i < lines.Length; i++)
             {
-                if (lines[i].Trim().Length != 0 && !lines[i].Trim().StartsWith("#"))
-                    if (!ExecuteCommand(lines[i], i + 1, lines.Length))
-                        return;
+                if (!ExecuteCommand(lines[i], i + 1, lines.Length))
+                    return;
             }
         }
         private bool ExecuteCommandOnline(string command, int line, int length)
@@ -659,8 +659,8 @@ namespace Belrovik.Sybedor.SybedorBatch
 
                             if (commandParts.Length > 2)
                             {
-                                if (commandParts[2].ToLower() == "y")
-                                    SybedorPort.WriteItem("DeleteJournalCZ", -1, "");
+                                if (commandParts[2].ToLower() == "y" && !SybedorPort.WriteItem("DeleteJournalCZ", -1, ""))
+                                    throw SybedorException.Throw("Deleting the journal failed. Device returned end code.", "41");
                             }
                         }
                         else
@@ -784,7 +784,7 @@ namespace Belrovik.Sybedor.SybedorBatch
             {
                 string[] currentArg;
 
-                switch (args[i].Substring(0, 2))
+                switch (args[i].PadRight(2).Substring(0, 2))
                 {
                     case "-m":
                         Mode = args[i].Remove(0, 2);
@@ -1159,7 +1159,7 @@ namespace Belrovik.Sybedor.SybedorBatch
         }
         private string ProgressFileName(string fileName, int progress)
         {
-            return fileName.Remove(fileName.LastIndexOf(".") + 1) + progress.ToString();
+            return (fileName.Contains(".") ? fileName.Remove(fileName.LastIndexOf(".") + 1) : fileName + ".") + progress.ToString();
         }
         #endregion
         #endregion
