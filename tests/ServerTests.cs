@@ -39,6 +39,13 @@ namespace Sybedor.Tests
                 try
                 {
                     Thread.Sleep(8000);
+                    // a batch program that cannot be started: its error is shown, and later triggers still run
+                    File.Move(Path.Combine(Folder, "Datecsb.exe"), Path.Combine(Folder, "Datecsb.off"));
+                    File.WriteAllText(Path.Combine(Folder, "missing.trg"), "-d1 -e -cTest");
+                    Assert.True(WaitFor(() => Directory.GetFiles(Path.Combine(Folder, "logs"), "error_*.log").Length > 0), "no error for the missing program");
+                    StandIns.Run("xdotool", "search --sync --name ^Error$ windowactivate --sync key Return", Folder, 10000);
+                    Thread.Sleep(2000);
+                    File.Move(Path.Combine(Folder, "Datecsb.off"), Path.Combine(Folder, "Datecsb.exe"));
                     File.WriteAllText(Path.Combine(Folder, "read.trg"), "-d1 -e -cRead0,1-2,server.csv");
                     File.WriteAllText(Path.Combine(Folder, "ignored.txt"), "-d1 -e -cTest");
 

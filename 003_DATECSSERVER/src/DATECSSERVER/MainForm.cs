@@ -152,10 +152,10 @@ namespace SybedorServer
 
 				if( File.Exists( triggerFile ) )
 				{
+					String arguments;
 					try
 					{
-						String arguments = File.ReadAllText( triggerFile );
-						ArgumentsQueue.Enqueue( arguments );
+						arguments = File.ReadAllText( triggerFile );
 
 						BuildBatchHistoryMenu( arguments );
 						SybedorFileSystemWatcher.EnableRaisingEvents = false;
@@ -172,6 +172,8 @@ namespace SybedorServer
 						}
 						else
 						{
+							DoRetry = false;
+							RetryCount = 0;
 							ErrorMessage.Write("File '" + triggerFile + "' cannot be accessed.", ex);
 							return;
 						}
@@ -179,6 +181,7 @@ namespace SybedorServer
 					DoRetry = false;
 					RetryCount = 0;
 					TriggerFilesQueue.Enqueue( RenameScript( triggerFile ) );
+					ArgumentsQueue.Enqueue( arguments );
 					this.RunSybedorBatch();
 				}
 			}
@@ -186,7 +189,8 @@ namespace SybedorServer
 			{
 				ErrorMessage.Write( ex );
 				this.SybedorFileSystemWatcher.EnableRaisingEvents = true;
-				if( this.TriggerFilesQueue.Count > 0 )
+				// a trigger that was not renamed is not in the queue
+				if( this.TriggerFilesQueue.Count > 0 && !File.Exists( triggerFile ) )
 			    {
 					this.TriggerFilesQueue.Dequeue();
 			    }
@@ -200,7 +204,6 @@ namespace SybedorServer
 			{
 				return;
 			}
-			SybedorBatchRunning = true;
 			String arguments = ArgumentsQueue.Dequeue().Trim();
 			ProcessStartInfo pi = new ProcessStartInfo( Config.GetSetting("Server/@TriggerDirectory") + "/" + Config.GetSetting("Server/@Execute") );
 			pi.ErrorDialog = true;
@@ -218,6 +221,7 @@ namespace SybedorServer
 			this.SybedorProcess.EnableRaisingEvents = true;
 			this.SybedorProcess.Exited += new EventHandler( SybedorProcess_Exited );
 			this.SybedorProcess.Start();
+			SybedorBatchRunning = true;
 			this.SybedorProcess.PriorityClass = ProcessPriorityClass.RealTime;
 			BreakCurrentBatchMenuItem.Enabled = true;
 		}
@@ -227,6 +231,7 @@ namespace SybedorServer
 		private void SybedorProcess_Exited( object sender, EventArgs e )
 		{
 			BreakCurrentBatchMenuItem.Enabled = false;
+			((Process) sender).Dispose();
 			SybedorProcess = null;
 
 			SybedorBatchRunning = false;
@@ -267,11 +272,11 @@ namespace SybedorServer
 			BreakCurrentBatchMenuItem.Enabled = false;
 		}
 
-		//replaces the last character of the file extension with '$'
+		//replaces the last character of the file extension with '$' (a file without one gets the extension '$')
 		private String RenameScript( String scriptFile )
 		{
 			String oldExt = Path.GetExtension( scriptFile );
-			String newExt = oldExt.Remove( oldExt.Length-1, 1 ) + "$";
+			String newExt = oldExt.Substring( 0, Math.Max( oldExt.Length-1, 0 ) ) + "$";
 			String newFilename = Path.ChangeExtension( scriptFile, newExt );
 			try
 			{
