@@ -110,6 +110,7 @@ namespace MeltaVio
         private void toolStripButtonLoadItems_Click(object sender, EventArgs e)
         {
 
+            dataGridViewSybedor.RowsAdded -= new DataGridViewRowsAddedEventHandler(dataGridViewSybedor_RowsAdded);
             dataGridViewSybedor.RowsAdded += new DataGridViewRowsAddedEventHandler(dataGridViewSybedor_RowsAdded);
 
             dataGridViewSybedor.LoadItems();
@@ -118,11 +119,6 @@ namespace MeltaVio
 
         void dataGridViewSybedor_RowsAdded(object sender, DataGridViewRowsAddedEventArgs e)
         {
-           int dayValue = 0;
-           int.TryParse(dataGridViewSybedor.Rows[0].Cells["day"].Value.ToString(), out dayValue);
-           if (dayValue > 0)
-               dateTimePickerSybedor.Value = dateTimePickerSybedor.Value.AddDays(dayValue - dateTimePickerSybedor.Value.Day);
-
            int monthValue = 0;
            int.TryParse(dataGridViewSybedor.Rows[0].Cells["month"].Value.ToString(), out monthValue);
            if (monthValue > 0)
@@ -133,14 +129,17 @@ namespace MeltaVio
            if (yearValue > 0)
                dateTimePickerSybedor.Value = dateTimePickerSybedor.Value.AddYears(yearValue - dateTimePickerSybedor.Value.Year + 2000); 
 
+           int dayValue = 0;
+           int.TryParse(dataGridViewSybedor.Rows[0].Cells["day"].Value.ToString(), out dayValue);
+           if (dayValue > 0)
+               dateTimePickerSybedor.Value = dateTimePickerSybedor.Value.AddDays(dayValue - dateTimePickerSybedor.Value.Day);
+
            int hourValue = 0;
-           int.TryParse(dataGridViewSybedor.Rows[0].Cells["hour"].Value.ToString(), out hourValue);
-           if (hourValue > 0)
+           if (int.TryParse(dataGridViewSybedor.Rows[0].Cells["hour"].Value.ToString(), out hourValue))
                dateTimePickerSybedor.Value = dateTimePickerSybedor.Value.AddHours(hourValue - dateTimePickerSybedor.Value.Hour);
 
            int minuteValue = 0;
-           int.TryParse(dataGridViewSybedor.Rows[0].Cells["minute"].Value.ToString(), out minuteValue);
-           if (minuteValue > 0)
+           if (int.TryParse(dataGridViewSybedor.Rows[0].Cells["minute"].Value.ToString(), out minuteValue))
                dateTimePickerSybedor.Value = dateTimePickerSybedor.Value.AddMinutes(minuteValue - dateTimePickerSybedor.Value.Minute); 
         }
 

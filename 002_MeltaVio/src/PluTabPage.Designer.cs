@@ -278,6 +278,7 @@ namespace MeltaVio
                     }
                 }
             }
+            exchangeRateInput.Dispose();
         }
 
         private void toolStripButtonColumnChange_Click(object sender, System.EventArgs e)
@@ -312,6 +313,7 @@ namespace MeltaVio
                     row.Cells[pluColumnChangeInput.ColumnDataField.ID].Value = pluColumnChangeInput.NewValue;
                 }
             }
+            pluColumnChangeInput.Dispose();
         }
 
         private void toolStripButtonLoadDefaultData_Click(object sender, System.EventArgs e)

@@ -213,6 +213,7 @@ namespace MeltaVio
         {
             ClearLoadedJournal();
 
+            FindForm().FormClosing -= new FormClosingEventHandler(ActiveForm_FormClosing);
             FindForm().FormClosing += new FormClosingEventHandler(ActiveForm_FormClosing);
 
             StartBackgroundWorker(new DoWorkEventHandler(JournalLoad), null, Localization.Instance.Localize("Loading"), new RunWorkerCompletedEventHandler(JournalLoadCompleted));
@@ -363,6 +364,7 @@ namespace MeltaVio
             {
                 if (!Directory.Exists("journal")) { Directory.CreateDirectory("journal"); }
                 ClearLoadedJournal();
+                FindForm().FormClosing -= new FormClosingEventHandler(ActiveForm_FormClosing);
                 FindForm().FormClosing += new FormClosingEventHandler(ActiveForm_FormClosing);
                 StartBackgroundWorker(new DoWorkEventHandler(SybedorReaderLoad),
                     inputDialog.Dir + ";" + inputDialog.SerialPort + ";" +
@@ -410,7 +412,11 @@ namespace MeltaVio
         private void SybedorReaderLoadCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             CommunicationBackgroundWorkerCompleted();
-            if (e.Result != null)
+            if (e.Error != null)
+            {
+                ErrorMessage.Write(e.Error);
+            }
+            else if (e.Result != null)
             {
                 StartBackgroundWorker(new DoWorkEventHandler(SybedorReaderParseData), e.Result.ToString(),
                     Localization.Instance.Localize("Processing"));
@@ -428,6 +434,7 @@ namespace MeltaVio
             {
                 if (!Directory.Exists("journal")) { Directory.CreateDirectory("journal"); }
                 ClearLoadedJournal();
+                FindForm().FormClosing -= new FormClosingEventHandler(ActiveForm_FormClosing);
                 FindForm().FormClosing += new FormClosingEventHandler(ActiveForm_FormClosing);
                 StartBackgroundWorker(new DoWorkEventHandler(SybedorReaderParseData), openDialog.FileName,
                     Localization.Instance.Localize("Processing"));
@@ -581,6 +588,10 @@ namespace MeltaVio
         {
             NeedToSave = false;
             CommunicationBackgroundWorkerCompleted();
+            if (e.Error != null)
+            {
+                ErrorMessage.Write(e.Error);
+            }
         }
         #endregion
 

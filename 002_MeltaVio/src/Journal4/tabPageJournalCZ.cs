@@ -159,6 +159,7 @@ namespace MeltaVio
 		
 		void toolStripButtonLoadItems_Click(object sender, EventArgs e)
 		{
+			Form.ActiveForm.FormClosing -= new FormClosingEventHandler(ActiveForm_FormClosing);
 			Form.ActiveForm.FormClosing += new FormClosingEventHandler(ActiveForm_FormClosing);
 			
 			BackgroundWorker bw = new BackgroundWorker();
@@ -198,11 +199,9 @@ namespace MeltaVio
 				}
 			} catch (ApplicationException err) {
 				ErrorMessage.Write(err);
+			} finally {
 				provider.Dispose();
-				return;
 			}
-			
-			provider.Dispose();
 		}
 		
 		delegate void SetJournalLabelCallback(string text, bool add);
@@ -349,8 +348,12 @@ namespace MeltaVio
 		
 		void bw_ParseCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			toolStripButtonParse.Enabled = false;
-			RawType = false;
+			if (e.Error != null) {
+				ErrorMessage.Write(e.Error);
+			} else {
+				toolStripButtonParse.Enabled = false;
+				RawType = false;
+			}
 			
 			bar.Hide();
 		}
@@ -366,6 +369,7 @@ namespace MeltaVio
 			toolStripButtonSaveSybedor.Enabled = false;
 			toolStripButtonParse.Enabled = false;
 			RawType = true;
+			NeedToSave = false;
 		}
 	}
 }

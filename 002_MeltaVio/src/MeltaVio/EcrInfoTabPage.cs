@@ -113,48 +113,57 @@ namespace MeltaVio
         private void bw_DoWork(object sender, DoWorkEventArgs e)
         {
             SybedorProvider sybedorCommunication = new SybedorProvider(deviceID);
-            sybedorCommunication.Mode = CommunicationMode.FMandRAM256KB;
-            string[] item13 = ReadData("Read13", sybedorCommunication);
-            string[] vatChars = new string[] { "A", "B", "C", "D", "E", "F", "G", "H" };
-            string nameVAT = Localization.Instance.Localize("EcrInfo.ValueOfVat");
-            int count = Command.GetDataPosition("Read13", "VatValueA");
-            for (int i = 0; i < count; i++)
+            try
             {
-                if (item13[i] == "1")
+                sybedorCommunication.Mode = CommunicationMode.FMandRAM256KB;
+                string[] item13 = ReadData("Read13", sybedorCommunication);
+                if (item13.Length > 0)
                 {
-                    string value = "0";
-                    if (!String.IsNullOrEmpty(item13[i + count]))
+                    string[] vatChars = new string[] { "A", "B", "C", "D", "E", "F", "G", "H" };
+                    string nameVAT = Localization.Instance.Localize("EcrInfo.ValueOfVat");
+                    int count = Command.GetDataPosition("Read13", "VatValueA");
+                    for (int i = 0; i < count; i++)
                     {
-                        value = item13[i + count];
+                        if (item13[i] == "1")
+                        {
+                            string value = "0";
+                            if (!String.IsNullOrEmpty(item13[i + count]))
+                            {
+                                value = item13[i + count];
+                            }
+                            AddInfoField(nameVAT + vatChars[i], value);
+                        }
                     }
-                    AddInfoField(nameVAT + vatChars[i], value);
+                    // Номер на следващия фискален бон
+                    AddInfoField(Localization.Instance.Localize("EcrInfo.NumberOfNextReceipt"),
+                        item13[Command.GetDataPosition("Read13", "NumberOfNextReceipt")]);
+                    // Версия на софтуера във ФУ
+                    AddInfoField(Localization.Instance.Localize("EcrInfo.VersionNumber"),
+                        item13[Command.GetDataPosition("Read13", "VersionNumber")]);
+                    // Максимален брой плюсове във фискалния бон
+                    AddInfoField(Localization.Instance.Localize("EcrInfo.MaximalCountOfPlus"),
+                        item13[Command.GetDataPosition("Read13", "MaximalCountOfPlus")]);
+                }
+                string[] item17 = ReadData("Read17", sybedorCommunication);
+                if (item17.Length > 0) // ИН на ФУ
+                {
+                    AddInfoField(Localization.Instance.Localize("EcrInfo.ICNumber"), item17[0]);
+                }
+                string[] item18 = ReadData("Read18", sybedorCommunication);
+                if (item18.Length > 0) // ДИН на ФУ
+                {
+                    AddInfoField(Localization.Instance.Localize("EcrInfo.DICNumber"), item18[0]);
+                }
+                string[] item19 = ReadData("Read19", sybedorCommunication);
+                if (item19.Length > 0) // Номер на ФУ (ДК номер)
+                {
+                    AddInfoField(Localization.Instance.Localize("EcrInfo.DKNumber"), item19[0]);
                 }
             }
-            // Номер на следващия фискален бон
-            AddInfoField(Localization.Instance.Localize("EcrInfo.NumberOfNextReceipt"),
-                item13[Command.GetDataPosition("Read13", "NumberOfNextReceipt")]);
-            // Версия на софтуера във ФУ
-            AddInfoField(Localization.Instance.Localize("EcrInfo.VersionNumber"),
-                item13[Command.GetDataPosition("Read13", "VersionNumber")]);
-            // Максимален брой плюсове във фискалния бон
-            AddInfoField(Localization.Instance.Localize("EcrInfo.MaximalCountOfPlus"),
-                item13[Command.GetDataPosition("Read13", "MaximalCountOfPlus")]);
-            string[] item17 = ReadData("Read17", sybedorCommunication);
-            if (item17.Length > 0) // ИН на ФУ
+            finally
             {
-                AddInfoField(Localization.Instance.Localize("EcrInfo.ICNumber"), item17[0]);
+                sybedorCommunication.Dispose();
             }
-            string[] item18 = ReadData("Read18", sybedorCommunication);
-            if (item18.Length > 0) // ДИН на ФУ
-            {
-                AddInfoField(Localization.Instance.Localize("EcrInfo.DICNumber"), item18[0]);
-            }
-            string[] item19 = ReadData("Read19", sybedorCommunication);
-            if (item19.Length > 0) // Номер на ФУ (ДК номер)
-            {
-                AddInfoField(Localization.Instance.Localize("EcrInfo.DKNumber"), item19[0]);
-            }
-            sybedorCommunication.Dispose();
         }
 
         private string[] ReadData(string commandID, SybedorProvider sybedorCommunication)
@@ -202,6 +211,10 @@ namespace MeltaVio
 
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                ErrorMessage.Write(e.Error);
+            }
             foreach (InfoField info in InfoFields)
             {
                 Label labelName = new Label();

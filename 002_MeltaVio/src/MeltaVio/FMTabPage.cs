@@ -105,6 +105,7 @@ namespace MeltaVio
 
         private void toolStripButtonLoadItems_Click(object sender, EventArgs e)
         {
+            FindForm().FormClosing -= ActiveForm_FormClosing;
             FindForm().FormClosing += ActiveForm_FormClosing;
             this.Cursor = Cursors.WaitCursor;
             SybedorProvider dp = new SybedorProvider(deviceID);
@@ -146,6 +147,7 @@ namespace MeltaVio
             catch (ApplicationException ex)
             {
                 ErrorMessage.Write(ex);
+                dp.Dispose();
                 this.Cursor = Cursors.Default;
                 return;
             }
@@ -252,6 +254,7 @@ namespace MeltaVio
             this.RawFM = "";
             this.toolStripButtonSaveSybedor.Enabled = false;
             this.toolStripButtonPrintSybedor.Enabled = false;
+            this.NeedToSave = false;
         }
     }
 }

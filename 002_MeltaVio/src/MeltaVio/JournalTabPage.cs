@@ -196,6 +196,7 @@ namespace MeltaVio
             catch (ApplicationException ex)
             {
                 ErrorMessage.Write(ex);
+                journal.Dispose();
                 this.Cursor = Cursors.Default;
                 return;
             }
@@ -294,6 +295,7 @@ namespace MeltaVio
         private void PrintDocument_PrintPage(object sender, PrintPageEventArgs e)
         {
             Font PrintFont = new Font("Courier New", 8);
+            StringFormat PrintFormat = new StringFormat();
             Single yPos = 0;
             Single leftMargin = 0;
             Single topMargin = 0;
@@ -311,7 +313,7 @@ namespace MeltaVio
             {
                 yPos = topMargin + (count * PrintFont.GetHeight(e.Graphics));
 
-                e.Graphics.DrawString(PrintLines[LineNumber].ToString(), PrintFont, Brushes.Black, leftMargin, yPos, new StringFormat());
+                e.Graphics.DrawString(PrintLines[LineNumber].ToString(), PrintFont, Brushes.Black, leftMargin, yPos, PrintFormat);
 
                 count++;
                 LineNumber++;
@@ -325,7 +327,7 @@ namespace MeltaVio
                 {
                     yPos = topMargin + (count * PrintFont.GetHeight(e.Graphics));
 
-                    e.Graphics.DrawString(PrintLines[LineNumber].ToString(), PrintFont, Brushes.Black, leftMargin + 330, yPos, new StringFormat());
+                    e.Graphics.DrawString(PrintLines[LineNumber].ToString(), PrintFont, Brushes.Black, leftMargin + 330, yPos, PrintFormat);
 
                     count++;
                     LineNumber++;
@@ -345,6 +347,8 @@ namespace MeltaVio
                 PageNumber = 0;
                 LineNumber = 0;
             }
+            PrintFormat.Dispose();
+            PrintFont.Dispose();
         }
 
         public void ReloadConfig()
@@ -357,6 +361,7 @@ namespace MeltaVio
             JournalLabel.Text = "";
             toolStripButtonSaveSybedor.Enabled = false;
             toolStripButtonPrintSybedor.Enabled = false;
+            NeedToSave = false;
         }
     }
 }

@@ -132,6 +132,7 @@ namespace MeltaVio
             var backgroundWorker = new BackgroundWorker();
             backgroundWorker.DoWork += bw_DoWork;
             backgroundWorker.RunWorkerCompleted += bw_RunWorkerCompleted;
+            toolStripButtonUpdateSybedor.Enabled = false;
             backgroundWorker.RunWorkerAsync();
 
             this.bar.Show();
@@ -147,19 +148,29 @@ namespace MeltaVio
             upload.Mode = CommunicationMode.Tcp;
             try
             {
-                upload.LoadLogoN(picture);
-                MessageBox.Show("Logo was successfully loaded.");
+                if (upload.LoadLogoN(picture))
+                    MessageBox.Show("Logo was successfully loaded.");
+                else
+                    ErrorMessage.Write("Device did not take the logo.");
             }
             catch (ApplicationException ex)
             {
                 ErrorMessage.Write(ex);
             }
-            upload.Dispose();
+            finally
+            {
+                upload.Dispose();
+            }
         }
 
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             this.bar.Hide();
+            toolStripButtonUpdateSybedor.Enabled = !String.IsNullOrEmpty(LogoPictureBox.ImageLocation);
+            if (e.Error != null)
+            {
+                ErrorMessage.Write(e.Error);
+            }
         }
 
         public void ReloadConfig()
@@ -170,6 +181,7 @@ namespace MeltaVio
         public void ClearPreloadedLogo()
         {
             LogoPictureBox.ImageLocation = "";
+            toolStripButtonUpdateSybedor.Enabled = false;
         }
     }
 }

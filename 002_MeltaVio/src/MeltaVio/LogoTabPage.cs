@@ -142,7 +142,10 @@ namespace MeltaVio
             {
                 ErrorMessage.Write(ex);
             }
-            upload.Dispose();
+            finally
+            {
+                upload.Dispose();
+            }
         }
 
         public void ReloadConfig()
@@ -153,6 +156,7 @@ namespace MeltaVio
         public void ClearPreloadedLogo()
         {
             LogoPictureBox.ImageLocation = "";
+            toolStripButtonUpdateSybedor.Enabled = false;
         }
     }
 }

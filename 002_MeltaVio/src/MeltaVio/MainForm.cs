@@ -317,7 +317,7 @@ namespace MeltaVio
             ToolStripMenuItem aboutToolStripMenuItem = new ToolStripMenuItem();
             menuStripMain.Items.Add(aboutToolStripMenuItem);
             aboutToolStripMenuItem.Text = Localization.Instance.Localize("MainMenu.About");
-            aboutToolStripMenuItem.ShortcutKeys = Keys.Control | Keys.T;
+            aboutToolStripMenuItem.ShortcutKeys = Keys.F1;
             aboutToolStripMenuItem.Click += new EventHandler(aboutToolStripMenuItem_Click);
             //
             // tabControlMain
@@ -337,6 +337,11 @@ namespace MeltaVio
             AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new System.Drawing.Size(800, 500);
+            // the controls of the form built before are released once the event that rebuilds it has ended
+            foreach (Control oldControl in Controls)
+            {
+                BeginInvoke(new MethodInvoker(oldControl.Dispose));
+            }
             Controls.Clear();
             Controls.Add(tabControlMain);
             Controls.Add(statusStripMain);
@@ -826,13 +831,13 @@ namespace MeltaVio
                 {
                     tabPageCurrency.ExportItems(GetPageFileName(fileName, "currency"));
                 }
+
+                GlobalProperties.Instance.ProjectSaved = true;
             }
             catch (Exception exception)
             {
                 ErrorMessage.Write(exception);
             }
-
-            GlobalProperties.Instance.ProjectSaved = true;
         }
 
         private string GetPageFileName(string baseFileName, string pageName)
@@ -953,7 +958,9 @@ namespace MeltaVio
                             NumberOfSavedProjectThreads++;
                             tabPageOperatorReport.CommunicationFinished += SaveProjectCommunicationFinished;
                         }
+                        bool projectSaved = GlobalProperties.Instance.ProjectSaved;
                         SaveProjectAs(TempProjectFileName);
+                        GlobalProperties.Instance.ProjectSaved = projectSaved;
                     }
                     else
                     {
@@ -961,6 +968,7 @@ namespace MeltaVio
                     }
                 }
             }
+            settingsForm.Dispose();
         }
 
         private void SaveProjectCommunicationFinished(bool cancelled)
@@ -1077,6 +1085,7 @@ namespace MeltaVio
         {
             About about = new About();
             about.ShowDialog();
+            about.Dispose();
         }
 
         private void loadAllToolStripMenuItem_Click(object sender, EventArgs e)

@@ -443,7 +443,7 @@ namespace MeltaVio
 
                     return true;
                 }
-                catch (ApplicationException ex)
+                catch (Exception ex)
                 {
                     ErrorMessage.Write(this, ex);
                     return false;
@@ -764,12 +764,14 @@ namespace MeltaVio
         {
             int CCols = this.Columns.Count;
             int RCount = this.Rows.Count;
+            if (RCount == 0)
+                return;
             Rectangle r = this.Bounds;
 
-            Rectangle fr = this.GetCellBounds(1, 1);
+            Rectangle fr = this.GetCellBounds(0, 1);
             int fHeight = fr.Height;
 
-            Rectangle lastColumnRectangle = this.GetCellBounds(1, CCols - 1);
+            Rectangle lastColumnRectangle = this.GetCellBounds(0, CCols - 1);
             int tblWidth = lastColumnRectangle.Right + this.Bounds.X;
 
             Rectangle lastRowRectangle = this.GetCellBounds(RCount - 1, 1);
@@ -782,13 +784,16 @@ namespace MeltaVio
                 string s = (string)this.Columns[j].HeaderText;
                 Color c = Color.LightGray;
                 Color f = Color.Black;
-                Rectangle rect = this.GetCellBounds(1, j);
+                Rectangle rect = this.GetCellBounds(0, j);
                 rect.Offset(this.Bounds.X, this.Bounds.Y);
                 int rHeight = rect.Top;
                 rect.Offset(0, -(rect.Y - this.Bounds.Y));
                 rect.Height = rect.Height + (rHeight - this.Bounds.Top);
-                g.FillRectangle(new SolidBrush(c), rect);
-                g.DrawString(s, this.Font, new SolidBrush(f), rect, strFormat);
+                using (SolidBrush cellBrush = new SolidBrush(c), textBrush = new SolidBrush(f))
+                {
+                    g.FillRectangle(cellBrush, rect);
+                    g.DrawString(s, this.Font, textBrush, rect, strFormat);
+                }
             }
             for (int i = 0; i < RCount; i++)
             {
@@ -801,8 +806,11 @@ namespace MeltaVio
                     Color f = this.ForeColor;
                     Rectangle rect = this.GetCellBounds(i, j);
                     rect.Offset(this.Bounds.X, this.Bounds.Y);
-                    g.FillRectangle(new SolidBrush(c), rect);
-                    g.DrawString(s, this.Font, new SolidBrush(f), rect, strFormat);
+                    using (SolidBrush cellBrush = new SolidBrush(c), textBrush = new SolidBrush(f))
+                    {
+                        g.FillRectangle(cellBrush, rect);
+                        g.DrawString(s, this.Font, textBrush, rect, strFormat);
+                    }
 
                 }
             }
@@ -815,7 +823,7 @@ namespace MeltaVio
                 {
                     Rectangle rect1 = this.GetCellBounds(i, j);
                     rect1.Offset(this.Bounds.X, this.Bounds.Y);
-                    if (i == 1)
+                    if (i == 0)
                         g.DrawLine(Pens.Black, rect1.Left, this.Bounds.Y, rect1.Left, tblHeight);
                     if (j == CCols)
                         g.DrawLine(Pens.Black, rect1.Right, this.Bounds.Y, rect1.Right, tblHeight);

@@ -160,6 +160,7 @@ namespace MeltaVio
 
         public void LoadItems()
         {
+            this.dataGridViewSybedor.RowsAdded -= new DataGridViewRowsAddedEventHandler(dataGridViewSybedor_RowsAdded);
             this.dataGridViewSybedor.RowsAdded += new DataGridViewRowsAddedEventHandler(dataGridViewSybedor_RowsAdded);
             this.dataGridViewSybedor.LoadItems();
         }

@@ -624,7 +624,7 @@ namespace MeltaVio
             Config.SetSetting("Logging/@Enabled", LoggingEnabledCheckBox.Checked.ToString());
             Config.SetSetting("Logging/@FileNameDateExtended", FileNameDateExtendedCheckBox.Checked.ToString());
 
-            if (((Language)LanguageComboBox.SelectedItem).File != Config.GetSetting("Localizations/@ActualFile"))
+            if (LanguageComboBox.SelectedItem != null && ((Language)LanguageComboBox.SelectedItem).File != Config.GetSetting("Localizations/@ActualFile"))
             {
                 if (File.Exists(((Language)LanguageComboBox.SelectedItem).File))
                 {
@@ -676,6 +676,7 @@ namespace MeltaVio
             {
                 DirectoryLabel.Text = FolderBrowserDialog1.SelectedPath;
             }
+            FolderBrowserDialog1.Dispose();
         }
 
         void DeviceSearchButton_Click(object sender, EventArgs e)
