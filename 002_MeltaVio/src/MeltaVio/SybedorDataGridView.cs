@@ -104,7 +104,8 @@ namespace MeltaVio
             this.AllowUserToAddRows = false;
             this.Dock = DockStyle.Fill;
             this.EditMode = DataGridViewEditMode.EditOnKeystroke;
-            this.AutoSize = true;
+            // filled by its dock: under Mono a grid also sized to its cells resizes itself at every paint, for ever
+            this.AutoSize = false;
             this.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllHeaders;
             this.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
             this.TabIndex = 0;
