@@ -40,7 +40,7 @@ namespace Belrovik.Sybedor.SybedorBatch
         private string OutputFile = "";
         private string InputFile = "";
         private int LowerItemIndex;
-        private int UpperItemIdex;
+        private int UpperItemIndex;
         private bool UseRangeOfIndexes = false;
 
         #endregion
@@ -213,7 +213,7 @@ namespace Belrovik.Sybedor.SybedorBatch
         private bool ExecuteCommandOnline(string command, int line, int length)
         {
             string[] parts = command.Split(new char[] { ',' }, 2);
-            string commnadID = SybedorPort.GetCommandID(parts[0]);
+            string commandID = SybedorPort.GetCommandID(parts[0]);
             string commandData = (parts.Length > 1 ? parts[1] : "");
 
             try
@@ -222,22 +222,22 @@ namespace Belrovik.Sybedor.SybedorBatch
                 if (line == 1)
                     SybedorPort.StartOnline();
 
-                if (!SybedorPort.OnlineWriteCommand(commnadID, commandData, (line == length)))
+                if (!SybedorPort.OnlineWriteCommand(commandID, commandData, (line == length)))
                 {
                     WriteResponseOnline("41", command, SybedorPort.OnlineResponseData);
-                    WriteError("Writing command to device failed. Device returned end code. Command ID: " + commnadID + " Data: " + commandData + " Line: " + line);
+                    WriteError("Writing command to device failed. Device returned end code. Command ID: " + commandID + " Data: " + commandData + " Line: " + line);
                     return false;
                 }
 
                 WriteResponseOnline("00", command, SybedorPort.OnlineResponseData);
-                WriteMessage(commnadID + ": " + commandData + " Response: " + SybedorPort.OnlineResponseData);
+                WriteMessage(commandID + ": " + commandData + " Response: " + SybedorPort.OnlineResponseData);
 
                 return true;
             }
             catch (ApplicationException exc)
             {
                 WriteResponseOnline(GetErrorCode(exc), command, SybedorPort.OnlineResponseData);
-                WriteError("Writing command to device failed. Command ID: " + commnadID + " Data: " + commandData + " Line: " + line, exc);
+                WriteError("Writing command to device failed. Command ID: " + commandID + " Data: " + commandData + " Line: " + line, exc);
                 return false;
             }
 
@@ -346,13 +346,13 @@ namespace Belrovik.Sybedor.SybedorBatch
                     if (UseRangeOfIndexes)
                     {
                         progressFile = CreateProgress(OutputFile);
-                        for (int i = LowerItemIndex; i <= UpperItemIdex; i++)
+                        for (int i = LowerItemIndex; i <= UpperItemIndex; i++)
                         {
 
 
                             WriteOutputData(new CsvData(i, SybedorPort.ReadItemData(commandID, i)));
 
-                            progressFile = WriteProgress(progressFile, i - LowerItemIndex + 1, UpperItemIdex - LowerItemIndex + 1);
+                            progressFile = WriteProgress(progressFile, i - LowerItemIndex + 1, UpperItemIndex - LowerItemIndex + 1);
 
                         }
                         DeleteProgress(progressFile);
@@ -752,7 +752,7 @@ namespace Belrovik.Sybedor.SybedorBatch
                 {
                     string[] indexes = commandParts[indexPosition].Split(new char[] { '-' });
                     LowerItemIndex = Convert.ToInt32(indexes[0]);
-                    UpperItemIdex = Convert.ToInt32(indexes[1]);
+                    UpperItemIndex = Convert.ToInt32(indexes[1]);
                     UseRangeOfIndexes = true;
                 }
                 else
