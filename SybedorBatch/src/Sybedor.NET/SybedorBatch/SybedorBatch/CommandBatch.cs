@@ -790,7 +790,7 @@ namespace Belrovik.Sybedor.SybedorBatch
                         Mode = args[i].Remove(0, 2);
                         break;
                     case "-d":
-                        currentArg = args[i].Remove(0, 2).Split(new char[] { char.Parse(",") });
+                        currentArg = args[i].Remove(0, 2).Split(new char[] { ',' });
                         switch (currentArg.Length)
                         {
                             case 1:
@@ -1059,9 +1059,7 @@ namespace Belrovik.Sybedor.SybedorBatch
         {
             int percent = (progress * 100) / destination;
 
-            string result = WriteProgress(fileName, percent);
-
-            return result;
+            return WriteProgress(fileName, percent);
         }
         private string WriteProgress(string fileName, int progress)
         {
@@ -1075,9 +1073,8 @@ namespace Belrovik.Sybedor.SybedorBatch
 
             if (ProgressBarFileAllowed)
             {
-                string progressFile = fileName;
                 int progressFileIndex = progress - (progress % 10);
-                progressFile = ProgressFileName(fileName, progressFileIndex);
+                string progressFile = ProgressFileName(fileName, progressFileIndex);
                 if (!File.Exists(progressFile))
                 {
                     FileInfo inFile = new FileInfo(fileName);
