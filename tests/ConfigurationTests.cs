@@ -19,7 +19,7 @@ namespace Sybedor.Tests
             config.SetSetting("Server/@TriggerFilter", "*.bat");
             config.SetSetting("Server/@ID", "A");
             config.RemoveConfigNode("Settings/Devices/Device[@ID=\"1\"]");
-            config.SaveConfirguration();
+            config.SaveConfiguration();
 
             Configuration saved = new Configuration("Communic.cfg");
             Assert.Equal(1, saved.GetCount("Settings/Devices/Device"));

@@ -68,7 +68,7 @@ namespace Sybedor.Tests
             foreach (string ecrType in new string[] { "0", "1" })
             {
                 config.SetSetting("Devices/Device[@ID=\"1\"]/@EcrType", ecrType);
-                config.SaveConfirguration();
+                config.SaveConfiguration();
                 SybedorCommand command = new SybedorCommand("1");
                 foreach (KeyValuePair<string, string> page in pages)
                 {

@@ -114,7 +114,7 @@ namespace Sybedor.Tests
             Configuration config = new Configuration("Communic.cfg");
             config.SetSetting("Logging/@Enabled", "true");
             config.SetSetting("Logging/@FileNameDateExtended", "false");
-            config.SaveConfirguration();
+            config.SaveConfiguration();
             try
             {
                 using (SybedorProvider logged = new SybedorProvider("1"))
@@ -128,7 +128,7 @@ namespace Sybedor.Tests
             finally
             {
                 config.SetSetting("Logging/@Enabled", "false");
-                config.SaveConfirguration();
+                config.SaveConfiguration();
             }
         }
     }

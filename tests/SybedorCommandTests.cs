@@ -38,7 +38,7 @@ namespace Sybedor.Tests
 
             Configuration config = new Configuration("Communic.cfg");
             config.SetSetting("Devices/Device[@ID=\"1\"]/@EcrType", "0");
-            config.SaveConfirguration();
+            config.SaveConfiguration();
             SybedorCommand oldType = new SybedorCommand("1");
             Assert.False(oldType.CommandEnabled("Journal2010"));
             Assert.False(oldType.CommandEnabled("LogoN"));

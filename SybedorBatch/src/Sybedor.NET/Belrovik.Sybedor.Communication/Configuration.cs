@@ -48,7 +48,7 @@ namespace Belrovik.Sybedor.Communication
             ConfigurationXml = configurationXml;
         }
 
-        public void SaveConfirguration()
+        public void SaveConfiguration()
         {
             try
             {
@@ -96,7 +96,7 @@ namespace Belrovik.Sybedor.Communication
 
             if (merged)
             {
-                SaveConfirguration();
+                SaveConfiguration();
             }
         }
 

@@ -633,7 +633,7 @@ namespace MeltaVio
                 }
             }
 
-            Config.SaveConfirguration();
+            Config.SaveConfiguration();
         }
 
         void DeviceConfig_ActiveDeviceChanged(object sender, string activeDeviceID)
