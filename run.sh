@@ -16,7 +16,7 @@ build() {
   # mkbundle looks for referenced assemblies as .dll: MeltaVio.exe, which Datecsb and SybedorServer use, is offered as MeltaVio.dll
   references=$(mktemp -d)
   cp 002_MeltaVio/bin/Release/net48/MeltaVio.exe "$references/MeltaVio.dll"
-  for project in 002_MeltaVio/MeltaVio SybedorBatch/Datecsb 003_DATECSSERVER/SybedorServer; do
+  for project in 002_MeltaVio/MeltaVio SybedorBatch/Datecsb SybedorServer/SybedorServer; do
     output=$(dirname "$project")/bin/Release/net48
     program=$(basename "$project")
     rm -f "$dist/$program.exe"
