@@ -62,16 +62,16 @@ namespace SybedorServer
 			SybedorNotifyIcon.Text = Localization.Instance.Localize("Server.Title");
 			SybedorNotifyIcon.Visible = true;
 			SybedorNotifyIcon.Icon = new System.Drawing.Icon( this.GetType(), "SybedorServer.ico" );
-			ContextMenu c = new ContextMenu();
-			c.MenuItems.Add(Localization.Instance.Localize("Server.Settings") , ShowSettings);
+			ContextMenu contextMenu = new ContextMenu();
+			contextMenu.MenuItems.Add(Localization.Instance.Localize("Server.Settings") , ShowSettings);
 			BreakCurrentBatchMenuItem = new MenuItem(Localization.Instance.Localize("Server.BreakCurrentBatch") , BreakCurrentBatch);
 			BreakCurrentBatchMenuItem.Enabled = false;
-			c.MenuItems.Add( BreakCurrentBatchMenuItem );
+			contextMenu.MenuItems.Add( BreakCurrentBatchMenuItem );
 			BatchHistoryMenuItem = new MenuItem(Localization.Instance.Localize("Server.BatchHistory"));
 			BatchHistoryMenuItem.Enabled = false;
-			c.MenuItems.Add( BatchHistoryMenuItem );
-			c.MenuItems.Add(Localization.Instance.Localize("Server.Exit") , SybedorNotifyIcon_Exit);
-			SybedorNotifyIcon.ContextMenu = c;
+			contextMenu.MenuItems.Add( BatchHistoryMenuItem );
+			contextMenu.MenuItems.Add(Localization.Instance.Localize("Server.Exit") , SybedorNotifyIcon_Exit);
+			SybedorNotifyIcon.ContextMenu = contextMenu;
 
 			try
 			{
@@ -180,7 +180,7 @@ namespace SybedorServer
 					}
 					DoRetry = false;
 					RetryCount = 0;
-					TriggerFilesQueue.Enqueue( RenameScript( triggerFile ) );
+					TriggerFilesQueue.Enqueue( RenameTriggerFile( triggerFile ) );
 					ArgumentsQueue.Enqueue( arguments );
 					this.RunSybedorBatch();
 				}
@@ -273,22 +273,22 @@ namespace SybedorServer
 		}
 
 		//replaces the last character of the file extension with '$' (a file without one gets the extension '$')
-		private String RenameScript( String scriptFile )
+		private String RenameTriggerFile( String triggerFile )
 		{
-			String oldExt = Path.GetExtension( scriptFile );
+			String oldExt = Path.GetExtension( triggerFile );
 			String newExt = oldExt.Substring( 0, Math.Max( oldExt.Length-1, 0 ) ) + "$";
-			String newFilename = Path.ChangeExtension( scriptFile, newExt );
+			String newFilename = Path.ChangeExtension( triggerFile, newExt );
 			try
 			{
 				if( File.Exists( newFilename ) )
 				{
 					File.Delete( newFilename );
 				}
-				File.Move( scriptFile, newFilename );
+				File.Move( triggerFile, newFilename );
 			}
 			catch( IOException ioException )
 			{
-				throw Belrovik.Sybedor.Communication.SybedorException.Throw( "Cannot rename file '" + scriptFile + "'", ioException, "99" );
+				throw Belrovik.Sybedor.Communication.SybedorException.Throw( "Cannot rename file '" + triggerFile + "'", ioException, "99" );
 			}
 			return newFilename;
 		}
