@@ -15,8 +15,8 @@ build() {
   mkdir -p "$dist/logs"
   # mkbundle looks for referenced assemblies as .dll: MeltaVio.exe, which Datecsb and SybedorServer use, is offered as MeltaVio.dll
   references=$(mktemp -d)
-  cp 002_MeltaVio/bin/Release/net48/MeltaVio.exe "$references/MeltaVio.dll"
-  for project in 002_MeltaVio/MeltaVio SybedorBatch/Datecsb SybedorServer/SybedorServer; do
+  cp MeltaVio/bin/Release/net48/MeltaVio.exe "$references/MeltaVio.dll"
+  for project in MeltaVio/MeltaVio SybedorBatch/Datecsb SybedorServer/SybedorServer; do
     output=$(dirname "$project")/bin/Release/net48
     program=$(basename "$project")
     rm -f "$dist/$program.exe"
@@ -25,7 +25,7 @@ build() {
       --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config > /dev/null
   done
   rm -r "$references"
-  output=002_MeltaVio/bin/Release/net48
+  output=MeltaVio/bin/Release/net48
   cp -r "$output/MeltaVio.exe.config" "$output/CmdMap.xml" "$output/Localization.en.xml" "$output/default_data" "$dist/"
   [ -f "$dist/Communic.cfg" ] || cp "$output/Communic.cfg" "$dist/"
   # the Run key that every Windows has and the settings dialog opens
