@@ -39,12 +39,12 @@ namespace MeltaVio
             tableLayoutPanel.ColumnCount = 2;
             tableLayoutPanel.Margin = new Padding(this.Font.Height);
             
-            Label portTiele = new Label();
-            portTiele.Parent = tableLayoutPanel;
-            portTiele.AutoSize = true;
-            portTiele.Anchor = AnchorStyles.Right;
-            portTiele.Margin = new Padding(this.Font.Height / 2);
-            portTiele.Text = Localization.Instance.Localize("Settings.DeviceSearch.Port");
+            Label portTitle = new Label();
+            portTitle.Parent = tableLayoutPanel;
+            portTitle.AutoSize = true;
+            portTitle.Anchor = AnchorStyles.Right;
+            portTitle.Margin = new Padding(this.Font.Height / 2);
+            portTitle.Text = Localization.Instance.Localize("Settings.DeviceSearch.Port");
             PortNameLabel = new Label();
             PortNameLabel.Parent = tableLayoutPanel;
             PortNameLabel.Anchor = AnchorStyles.None;
@@ -53,12 +53,12 @@ namespace MeltaVio
             PortNameLabel.Margin = new Padding(this.Font.Height / 2);            
             PortNameLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
 
-            Label baudrateTiele = new Label();
-            baudrateTiele.Parent = tableLayoutPanel;
-            baudrateTiele.AutoSize = true;
-            baudrateTiele.Anchor = AnchorStyles.Right;
-            baudrateTiele.Margin = new Padding(this.Font.Height / 2);            
-            baudrateTiele.Text = Localization.Instance.Localize("Settings.DeviceSearch.BaudRate");
+            Label baudrateTitle = new Label();
+            baudrateTitle.Parent = tableLayoutPanel;
+            baudrateTitle.AutoSize = true;
+            baudrateTitle.Anchor = AnchorStyles.Right;
+            baudrateTitle.Margin = new Padding(this.Font.Height / 2);            
+            baudrateTitle.Text = Localization.Instance.Localize("Settings.DeviceSearch.BaudRate");
             BaudRateLabel = new Label();
             BaudRateLabel.Parent = tableLayoutPanel;
             BaudRateLabel.Anchor = AnchorStyles.None;
@@ -67,12 +67,12 @@ namespace MeltaVio
             BaudRateLabel.Margin = new Padding(this.Font.Height / 2);            
             BaudRateLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;            
             
-            Label ecrNumberTiele = new Label();
-            ecrNumberTiele.Parent = tableLayoutPanel;
-            ecrNumberTiele.AutoSize = true;
-            ecrNumberTiele.Anchor = AnchorStyles.Right;
-            ecrNumberTiele.Margin = new Padding(this.Font.Height / 2);            
-            ecrNumberTiele.Text = Localization.Instance.Localize("Settings.DeviceSearch.EcrNumber");
+            Label ecrNumberTitle = new Label();
+            ecrNumberTitle.Parent = tableLayoutPanel;
+            ecrNumberTitle.AutoSize = true;
+            ecrNumberTitle.Anchor = AnchorStyles.Right;
+            ecrNumberTitle.Margin = new Padding(this.Font.Height / 2);            
+            ecrNumberTitle.Text = Localization.Instance.Localize("Settings.DeviceSearch.EcrNumber");
             EcrNumberLabel = new Label();
             EcrNumberLabel.Parent = tableLayoutPanel;
             EcrNumberLabel.Anchor = AnchorStyles.None;
@@ -81,12 +81,12 @@ namespace MeltaVio
             EcrNumberLabel.Margin = new Padding(this.Font.Height / 2);
             EcrNumberLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;            
             
-            Label foundCountTiele = new Label();
-            foundCountTiele.Parent = tableLayoutPanel;
-            foundCountTiele.AutoSize = true;
-            foundCountTiele.Anchor = AnchorStyles.Right;
-            foundCountTiele.Margin = new Padding(this.Font.Height / 2);            
-            foundCountTiele.Text = Localization.Instance.Localize("Settings.DeviceSearch.FoundDevices");
+            Label foundCountTitle = new Label();
+            foundCountTitle.Parent = tableLayoutPanel;
+            foundCountTitle.AutoSize = true;
+            foundCountTitle.Anchor = AnchorStyles.Right;
+            foundCountTitle.Margin = new Padding(this.Font.Height / 2);            
+            foundCountTitle.Text = Localization.Instance.Localize("Settings.DeviceSearch.FoundDevices");
             FoundCountLabel = new Label();
             FoundCountLabel.Parent = tableLayoutPanel;
             FoundCountLabel.Anchor = AnchorStyles.None;

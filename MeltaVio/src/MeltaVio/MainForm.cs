@@ -17,9 +17,9 @@ namespace MeltaVio
         private string TempProjectFileName = "";
         private IContainer components;
         private int NumberOfSavedProjectThreads;
-        private int SaveProjectFinishedTheads;
+        private int SaveProjectFinishedThreads;
         private int NumberOfOpenedProjectThreads;
-        private int OpenProjectFinishedTheads;
+        private int OpenProjectFinishedThreads;
         private int CurrentLoadCommandIndex;
         private List<string> LoadCommands;
         private int CurrentUpdateCommandIndex;
@@ -894,7 +894,7 @@ namespace MeltaVio
                         }
                         TempProjectFileName = Path.Combine("temp", DateTime.Now.ToString("yyyyMMddHHmmss") + "_datecsproject" + ProjectFileExtension);
 
-                        SaveProjectFinishedTheads = 0;
+                        SaveProjectFinishedThreads = 0;
                         NumberOfSavedProjectThreads = 0;
                         SybedorCommand command = new SybedorCommand(activeDeviceID);
                         if (command.CommandEnabled("Read2") && tabPageOperator.Enabled)
@@ -973,8 +973,8 @@ namespace MeltaVio
 
         private void SaveProjectCommunicationFinished(bool cancelled)
         {
-            SaveProjectFinishedTheads++;
-            if (SaveProjectFinishedTheads >= NumberOfSavedProjectThreads)
+            SaveProjectFinishedThreads++;
+            if (SaveProjectFinishedThreads >= NumberOfSavedProjectThreads)
             {
                 tabPageOperator.CommunicationFinished -= SaveProjectCommunicationFinished;
                 tabPageHeader.CommunicationFinished -= SaveProjectCommunicationFinished;
@@ -989,7 +989,7 @@ namespace MeltaVio
                 tabPagePluReport.CommunicationFinished -= SaveProjectCommunicationFinished;
                 tabPageOperatorReport.CommunicationFinished -= SaveProjectCommunicationFinished;
 
-                OpenProjectFinishedTheads = 0;
+                OpenProjectFinishedThreads = 0;
                 NumberOfOpenedProjectThreads = 0;
 
                 InitializeComponent();
@@ -1061,8 +1061,8 @@ namespace MeltaVio
 
         private void OpenProjectCommunicationFinished(bool cancelled)
         {
-            OpenProjectFinishedTheads++;
-            if (OpenProjectFinishedTheads >= NumberOfOpenedProjectThreads)
+            OpenProjectFinishedThreads++;
+            if (OpenProjectFinishedThreads >= NumberOfOpenedProjectThreads)
             {
                 tabPageOperator.CommunicationFinished -= OpenProjectCommunicationFinished;
                 tabPageHeader.CommunicationFinished -= OpenProjectCommunicationFinished;

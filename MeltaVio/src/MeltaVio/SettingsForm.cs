@@ -453,7 +453,7 @@ namespace MeltaVio
             }
 
             #region DeviceTypes (DeviceConfig)
-            List<DeviceType> DeviceTypesSourzeList = new List<DeviceType>();
+            List<DeviceType> DeviceTypesSourceList = new List<DeviceType>();
 
             for (int i = 1; i <= Config.GetCount("Settings/DeviceTypes/DeviceType"); i++)
             {
@@ -462,10 +462,10 @@ namespace MeltaVio
                 DeviceTypeTemp.Name = Config.GetSetting("DeviceTypes/DeviceType[" + i.ToString() + "]/@Name");
                 DeviceTypeTemp.Version = Config.GetSetting("DeviceTypes/DeviceType[" + i.ToString() + "]/@Version",true);
 
-                DeviceTypesSourzeList.Add(DeviceTypeTemp);
+                DeviceTypesSourceList.Add(DeviceTypeTemp);
             }
 
-            DeviceConfig.DeviceTypes = DeviceTypesSourzeList;
+            DeviceConfig.DeviceTypes = DeviceTypesSourceList;
 
             #endregion
 
@@ -478,7 +478,7 @@ namespace MeltaVio
                 DeviceTemp.ID = Config.GetSetting("Devices/Device[" + i.ToString() + "]/@ID");
                 DeviceTemp.Name = Config.GetSetting("Devices/Device[" + i.ToString() + "]/@Name");
                 DeviceTemp.EcrNumber = Config.GetSetting("Devices/Device[" + i.ToString() + "]/@EcrNumber");
-                foreach (DeviceType dt in DeviceTypesSourzeList)
+                foreach (DeviceType dt in DeviceTypesSourceList)
                 {
                     if (dt.ID == Config.GetSetting("Devices/Device[" + i.ToString() + "]/@EcrType"))
                     {
