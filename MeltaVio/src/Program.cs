@@ -12,7 +12,7 @@ namespace MeltaVio
         static void Main()
         {
             // Add the event handler for handling UI thread exceptions to the event.
-            Application.ThreadException += new System.Threading.ThreadExceptionEventHandler(Form1_UIThreadException);
+            Application.ThreadException += new System.Threading.ThreadExceptionEventHandler(Application_ThreadException);
 
             // Set the unhandled exception mode to force all Windows Forms errors to go through
             // our handler.
@@ -33,7 +33,7 @@ namespace MeltaVio
 			}
 		}
 
-        private static void Form1_UIThreadException(object sender, System.Threading.ThreadExceptionEventArgs t)
+        private static void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs t)
         {
             ErrorMessage.Write(t.Exception);
             Application.Exit();

@@ -224,9 +224,9 @@ namespace MeltaVio
             provider.Mode = CommunicationMode.Default; Thread.CurrentThread.Priority = ThreadPriority.Highest;
             try
             {
-                string tempDir = Path.Combine("journal", provider.DeviceSerialNumber);
-                if (!Directory.Exists(tempDir)) { Directory.CreateDirectory(tempDir); }
-                string tempJournalFile = Path.Combine(tempDir, "journal.tmp");
+                string deviceDir = Path.Combine("journal", provider.DeviceSerialNumber);
+                if (!Directory.Exists(deviceDir)) { Directory.CreateDirectory(deviceDir); }
+                string tempJournalFile = Path.Combine(deviceDir, "journal.tmp");
                 if (File.Exists(tempJournalFile)) { File.Delete(tempJournalFile); }
 
                 String currentJournalData = "";
@@ -263,8 +263,8 @@ namespace MeltaVio
                 {
                     if (communicationBackgroundWorker.CancellationPending) { return; }
 
-                    string finalJournalFile = Path.Combine(tempDir, DateTime.Now.ToString("yyyyMMdd") + "." +
-                        GetExtensionIndex(tempDir).ToString());
+                    string finalJournalFile = Path.Combine(deviceDir, DateTime.Now.ToString("yyyyMMdd") + "." +
+                        GetExtensionIndex(deviceDir).ToString());
                     File.Move(tempJournalFile, finalJournalFile);
 
                     String [] journalStatus = provider.ReadItemData("DeleteJournal2010Read13", 1).Split(';');
@@ -334,8 +334,8 @@ namespace MeltaVio
         {
             if (this.InvokeRequired)
             {
-                SetJournalLabelCallback gcc = new SetJournalLabelCallback(SetJournalLabel);
-                this.Invoke(gcc, new object[] { text });
+                SetJournalLabelCallback d = new SetJournalLabelCallback(SetJournalLabel);
+                this.Invoke(d, new object[] { text });
             }
             else
             {

@@ -157,15 +157,15 @@ namespace MeltaVio
         
         private void toolStripButtonOpenItems_Click(object sender, EventArgs e)
         {
-            OpenFileDialog saveFileDialog = new OpenFileDialog();
-            saveFileDialog.AddExtension = true;
-            saveFileDialog.Filter = "FM file (*.txt)|*.txt";
-            saveFileDialog.RestoreDirectory = true;
-            if (saveFileDialog.ShowDialog() == DialogResult.OK)
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+            openFileDialog.AddExtension = true;
+            openFileDialog.Filter = "FM file (*.txt)|*.txt";
+            openFileDialog.RestoreDirectory = true;
+            if (openFileDialog.ShowDialog() == DialogResult.OK)
             {
                 try
                 {
-                    this.RawFM = File.ReadAllText(saveFileDialog.FileName, Encoding.UTF8);
+                    this.RawFM = File.ReadAllText(openFileDialog.FileName, Encoding.UTF8);
                     this.JournalFMLabel.Text = this.FormatToHexa(this.RawFM);
                     this.NeedToSave = false;
                     if (this.JournalFMLabel.Text.Length > 0)

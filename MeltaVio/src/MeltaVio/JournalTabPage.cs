@@ -158,8 +158,8 @@ namespace MeltaVio
 
             this.Cursor = Cursors.WaitCursor;
 
-            SybedorProvider journal = new SybedorProvider(deviceID);
-            journal.Mode = CommunicationMode.Tcp;
+            SybedorProvider provider = new SybedorProvider(deviceID);
+            provider.Mode = CommunicationMode.Tcp;
             JournalLabel.Text = "";
             Thread.CurrentThread.Priority = ThreadPriority.Highest;
             try
@@ -169,7 +169,7 @@ namespace MeltaVio
                 bool moreData = true;
                 while (moreData)
                 {
-                    line = journal.LoadJournal();
+                    line = provider.LoadJournal();
                     if (line.Length > 0)
                     {
                         JournalLabel.AppendText(line);
@@ -196,12 +196,12 @@ namespace MeltaVio
             catch (ApplicationException ex)
             {
                 ErrorMessage.Write(ex);
-                journal.Dispose();
+                provider.Dispose();
                 this.Cursor = Cursors.Default;
                 return;
             }
 
-            journal.Dispose();
+            provider.Dispose();
             this.Cursor = Cursors.Default;
         }
 

@@ -35,23 +35,23 @@ namespace MeltaVio
 			this.dataGridViewSybedor.InitializeGrid(false);
 			this.Enabled = this.dataGridViewSybedor.Enabled;
 
-			ToolStrip toolStripSybedorProducts = new ToolStrip();
+			ToolStrip toolStrip = new ToolStrip();
 			ToolStripButton toolStripButtonLoadSybedor = new ToolStripButton();
 
 			((System.ComponentModel.ISupportInitialize)(this.dataGridViewSybedor)).BeginInit();
-			toolStripSybedorProducts.SuspendLayout();
+			toolStrip.SuspendLayout();
 
 			this.Controls.Add(this.dataGridViewSybedor);
-			this.Controls.Add(toolStripSybedorProducts);
+			this.Controls.Add(toolStrip);
 			this.Dock = DockStyle.Fill;
 			this.Name = "tabPageStandReport";
 			this.RightToLeft = RightToLeft.No;
 			this.TabIndex = 0;
 			this.Text = Localization.Instance.Localize("TabPage.StandReport");
 			this.UseVisualStyleBackColor = true;
-			toolStripSybedorProducts.Items.AddRange(new ToolStripItem[] { toolStripButtonLoadSybedor });
-			toolStripSybedorProducts.AutoSize = true;
-			toolStripSybedorProducts.TabIndex = 5;
+			toolStrip.Items.AddRange(new ToolStripItem[] { toolStripButtonLoadSybedor });
+			toolStrip.AutoSize = true;
+			toolStrip.TabIndex = 5;
 
 			toolStripButtonLoadSybedor.Image = ((System.Drawing.Image)(resources.GetObject("toolStripButtonLoadSybedor.Image")));
 			toolStripButtonLoadSybedor.ImageTransparentColor = System.Drawing.Color.Magenta;
@@ -59,8 +59,8 @@ namespace MeltaVio
 			toolStripButtonLoadSybedor.Click += new System.EventHandler(this.toolStripButtonLoadItems_Click);
 
 			((System.ComponentModel.ISupportInitialize)(this.dataGridViewSybedor)).EndInit();
-			toolStripSybedorProducts.ResumeLayout(false);
-			toolStripSybedorProducts.PerformLayout();
+			toolStrip.ResumeLayout(false);
+			toolStrip.PerformLayout();
 
 			this.dataGridViewSybedor.CommunicationThreadFinished += new SybedorDataGridView.CommunicationThreadHandler(this.dataGridViewSybedor_CommunicationThreadFinished);
 		}

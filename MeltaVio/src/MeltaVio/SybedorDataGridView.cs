@@ -536,10 +536,10 @@ namespace MeltaVio
             string csvRow = "";
 
             // first column is not counted
-            for (int rowIndex = 1; rowIndex < row.Cells.Count; rowIndex++)
+            for (int columnIndex = 1; columnIndex < row.Cells.Count; columnIndex++)
             {
-                    csvRow += ((row.Cells[rowIndex].Value != null) ?
-                                    row.Cells[rowIndex].Value.ToString() : "") + ";";
+                    csvRow += ((row.Cells[columnIndex].Value != null) ?
+                                    row.Cells[columnIndex].Value.ToString() : "") + ";";
             }
 
             // remove last ;

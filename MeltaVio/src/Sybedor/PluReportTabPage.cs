@@ -76,7 +76,7 @@ namespace MeltaVio
             ToolStrip toolStrip = new ToolStrip();
             ToolStripButton toolStripButtonLoadSybedor = new ToolStripButton();
             ToolStripSeparator toolStripSeparator1 = new ToolStripSeparator(); 
-            ToolStripButton toolStripButtonUpdateSybedor = new ToolStripButton();
+            ToolStripButton toolStripButtonDeleteSybedor = new ToolStripButton();
             //
             // tabPagePluReport
             //
@@ -93,7 +93,7 @@ namespace MeltaVio
             //
             // toolStrip
             //
-            toolStrip.Items.AddRange(new ToolStripItem[] { toolStripButtonLoadSybedor, toolStripSeparator1, toolStripButtonUpdateSybedor });
+            toolStrip.Items.AddRange(new ToolStripItem[] { toolStripButtonLoadSybedor, toolStripSeparator1, toolStripButtonDeleteSybedor });
             toolStrip.AutoSize = true;
             toolStrip.TabIndex = 5;
             //
@@ -104,12 +104,12 @@ namespace MeltaVio
             toolStripButtonLoadSybedor.Text = Localization.Instance.Localize("Button.LoadPLUReport");
             toolStripButtonLoadSybedor.Click += new EventHandler(this.toolStripButtonLoadItems_Click);
             //
-            // toolStripButtonUpdateSybedor
+            // toolStripButtonDeleteSybedor
             //
-            toolStripButtonUpdateSybedor.Image = ((System.Drawing.Image)(resources.GetObject("toolStripButtonUpdateSybedor.Image")));
-            toolStripButtonUpdateSybedor.ImageTransparentColor = System.Drawing.Color.Magenta;
-            toolStripButtonUpdateSybedor.Text = Localization.Instance.Localize("Button.DeletePLUReport");
-            toolStripButtonUpdateSybedor.Click += new EventHandler(this.toolStripButtonDeleteItems_Click);
+            toolStripButtonDeleteSybedor.Image = ((System.Drawing.Image)(resources.GetObject("toolStripButtonUpdateSybedor.Image")));
+            toolStripButtonDeleteSybedor.ImageTransparentColor = System.Drawing.Color.Magenta;
+            toolStripButtonDeleteSybedor.Text = Localization.Instance.Localize("Button.DeletePLUReport");
+            toolStripButtonDeleteSybedor.Click += new EventHandler(this.toolStripButtonDeleteItems_Click);
             ((ISupportInitialize)(this.dataGridViewSybedor)).EndInit();
             toolStrip.ResumeLayout(false);
             toolStrip.PerformLayout();
