@@ -265,7 +265,7 @@ namespace MeltaVio
                         }
                         else
                         {
-                            roundingFactor = Math.Pow(10, (double)exchangeRateInput.DecimalPlaces);
+                            roundingFactor = Math.Pow(10, exchangeRateInput.DecimalPlaces);
                             if (exchangeRateInput.AlwaysUpRounding)
                             {
                                 row.Cells[3/*price*/].Value = Decimal.Ceiling(convertedPrice * (decimal)roundingFactor) / (decimal)roundingFactor;

@@ -724,8 +724,7 @@ namespace MeltaVio
             RunWorkerCompletedEventHandler runWorkerCompletedEventHandler, LoadBarType loadBarType = LoadBarType.Bytes)
         {
             progress = 0;
-            String processTitle = processText;
-            CommunicationBar = new ItemLoadBar(processTitle, this.FindForm().Size, this.FindForm().Location);
+            CommunicationBar = new ItemLoadBar(processText, this.FindForm().Size, this.FindForm().Location);
             CommunicationBar.BarType = loadBarType;
             CommunicationBar.Cancel += new System.EventHandler(CommunicationBar_Cancel);
             CommunicationBar.Show();

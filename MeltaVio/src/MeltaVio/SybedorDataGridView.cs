@@ -782,7 +782,7 @@ namespace MeltaVio
             strFormat.Alignment = StringAlignment.Center;
             for (int j = 0; j < CCols; j++)
             {
-                string s = (string)this.Columns[j].HeaderText;
+                string s = this.Columns[j].HeaderText;
                 Color c = Color.LightGray;
                 Color f = Color.Black;
                 Rectangle rect = this.GetCellBounds(0, j);
